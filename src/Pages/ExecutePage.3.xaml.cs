@@ -1,0 +1,64 @@
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using VelteTec.Mobile.Models;
+using VelteTec.Mobile.Services;
+
+namespace VelteTec.Mobile.Pages;
+
+/// <summary>
+/// Tela de Execução de OS.
+/// </summary>
+public partial class ExecutePage : ContentPage
+{
+    public ExecutePage()
+    {
+        InitializeComponent();
+
+        // The factory runs once per list item, so every item gets its own labels and the style and
+        // converter lookups repeat each time.
+        Resources["ObservationItemTemplate"] = new DataTemplate(() =>
+        {
+            var stack = new VerticalStackLayout
+            {
+                Spacing = 4,
+                Padding = new Thickness(0, 0, 0, 12),
+            };
+            var created = new Label { Style = (Style)FindResource("MonoMutedLabel") };
+            // Shows day/month/year and 24-hour time, in that order.
+            created.SetBinding(Label.TextProperty,
+                new Microsoft.Maui.Controls.Binding(nameof(ObservationItem.CreatedAt),
+                    stringFormat: "{0:dd/MM/yyyy HH:mm}"));
+            stack.Children.Add(created);
+
+            var text = new Label { Style = (Style)FindResource("BodyLabel") };
+            text.SetBinding(Label.TextProperty,
+                new Microsoft.Maui.Controls.Binding(nameof(ObservationItem.Text)));
+            stack.Children.Add(text);
+
+            var author = new Label { Style = (Style)FindResource("MutedLabel"), FontSize = 14 };
+            author.SetBinding(Label.TextProperty,
+                new Microsoft.Maui.Controls.Binding(nameof(ObservationItem.UserName)));
+            // Hides the author label when UserName is empty, so unknown authors leave no blank
+            // line.
+            author.SetBinding(IsVisibleProperty,
+                new Microsoft.Maui.Controls.Binding(nameof(ObservationItem.UserName),
+                    converter: (IValueConverter)FindResource("StringNotEmpty")));
+            stack.Children.Add(author);
+
+            return stack;
+        });
+    }
+
+    /// <summary>
+    /// Page resources take precedence over application resources. Returns null when neither has the
+    /// key.
+    /// </summary>
+    private object? FindResource(string key)
+    {
+        if (Resources.TryGetValue(key, out var value))
+            return value;
+        if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out var appValue))
+            return appValue;
+        return null;
+    }
+}
