@@ -9,11 +9,6 @@ namespace VelteTec.Mobile.Pages;
 
 public partial class ExecutePage : ContentPage
 {
-    public ExecutePage()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Looks up page resources first, then application resources; a missing key yields default, so
     /// styles and converters become null and colors transparent.
@@ -140,7 +135,7 @@ public partial class ExecutePage : ContentPage
             Text = "Despesas",
             Style = FindResource<Style>("SecondaryButton")
         };
-        expensesButton.SetBinding(Button.CommandProperty, new Binding("OpenExpensesCommand"));
+        expensesButton.SetBinding(Button.CommandProperty, new Binding("OpenExpenseCommand"));
 
         var actions = new VerticalStackLayout
         {
@@ -148,6 +143,39 @@ public partial class ExecutePage : ContentPage
             Children = { navigateButton, whatsAppButton, callButton, expensesButton }
         };
         actions.SetBinding(VisualElement.IsVisibleProperty,
+            new Binding("Order", converter: FindResource<IValueConverter>("NullToBool")));
+
+        var enRouteButton = new Button { Text = "A caminho", Style = FindResource<Style>("PrimaryButton") };
+        enRouteButton.SetBinding(Button.CommandProperty, new Binding("EnRouteCommand"));
+        enRouteButton.SetBinding(VisualElement.IsVisibleProperty, new Binding("CanEnRoute"));
+
+        var startButton = new Button { Text = "Iniciar", Style = FindResource<Style>("PrimaryButton") };
+        startButton.SetBinding(Button.CommandProperty, new Binding("StartCommand"));
+        startButton.SetBinding(VisualElement.IsVisibleProperty, new Binding("CanStart"));
+
+        // "Onde, quem e quando": each line with a copy button that hands its text to CopyCommand.
+        var contextToggle = new Button { Style = FindResource<Style>("TextButton") };
+        contextToggle.SetBinding(Button.TextProperty, new Binding("ContextToggleLabel"));
+        contextToggle.SetBinding(Button.CommandProperty, new Binding("ToggleContextCommand"));
+
+        var contextPanel = new VerticalStackLayout
+        {
+            Spacing = 8,
+            Children =
+            {
+                ContextLine("Order.LocationSummary", "Order.LocationSummary"),
+                ContextLine("Order.TechnicianName", "Order.TechnicianName"),
+                ContextLine("WhenText", "HasSchedule")
+            }
+        };
+        contextPanel.SetBinding(VisualElement.IsVisibleProperty, new Binding("ContextExpanded"));
+
+        var contextCard = new Border
+        {
+            Style = FindResource<Style>("SurfaceCard"),
+            Content = new VerticalStackLayout { Spacing = 8, Children = { contextToggle, contextPanel } }
+        };
+        contextCard.SetBinding(VisualElement.IsVisibleProperty,
             new Binding("Order", converter: FindResource<IValueConverter>("NullToBool")));
 
         var photosTitle = new Label
@@ -311,7 +339,7 @@ public partial class ExecutePage : ContentPage
             {
                 Padding = new Thickness(16, 8, 16, 96),
                 Spacing = 16,
-                Children = { busyIndicator, errorLabel, hintLabel, orderCard, actions, recordSection }
+                Children = { busyIndicator, errorLabel, hintLabel, orderCard, enRouteButton, startButton, contextCard, actions, recordSection }
             }
         };
         Grid.SetRow(scroll, 0);
@@ -355,5 +383,29 @@ public partial class ExecutePage : ContentPage
             },
             Children = { scroll, footer }
         };
+    }
+
+    /// <summary>
+    /// One context line: its text and a copy button, shown while the text (or the flag) is there.
+    /// </summary>
+    private View ContextLine(string textPath, string visiblePath)
+    {
+        var text = new Label { Style = FindResource<Style>("BodyLabel"), VerticalOptions = LayoutOptions.Center };
+        text.SetBinding(Label.TextProperty, new Binding(textPath));
+
+        var copy = new ImageButton { Style = FindResource<Style>("CopyButton") };
+        copy.SetBinding(ImageButton.CommandProperty, new Binding("CopyCommand"));
+        copy.SetBinding(ImageButton.CommandParameterProperty, new Binding(textPath));
+        Grid.SetColumn(copy, 1);
+
+        var line = new Grid
+        {
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
+            Children = { text, copy }
+        };
+        line.SetBinding(VisualElement.IsVisibleProperty, visiblePath == textPath
+            ? new Binding(textPath, converter: FindResource<IValueConverter>("StringNotEmpty"))
+            : new Binding(visiblePath));
+        return line;
     }
 }

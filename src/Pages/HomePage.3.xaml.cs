@@ -20,6 +20,7 @@ public partial class HomePage : ContentPage
     {
         base.OnAppearing();
         SyncWorkOrderListThemeColors();
+        (BindingContext as HomeViewModel)?.LoadCommand.Execute(null);
     }
 
     /// <summary>

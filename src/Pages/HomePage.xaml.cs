@@ -8,6 +8,11 @@ public partial class HomePage : ContentPage
     }
 
     /// <summary>
+    /// The Today list; the theme sync in HomePage.3 adjusts its colours.
+    /// </summary>
+    private VerticalStackLayout? WorkOrderList;
+
+    /// <summary>
     /// Resolves from application-level resources only, so keys must exist there; a missing key
     /// throws when the page is built.
     /// </summary>
@@ -238,9 +243,9 @@ public partial class HomePage : ContentPage
         var todaySectionLabel = new Label { Text = "Hoje", Style = StyleResource("SectionLabel") };
         todaySectionLabel.SetBinding(VisualElement.IsVisibleProperty, "Today.Count", converter: ConverterResource("CountToBool"));
 
-        var todayList = new VerticalStackLayout();
+        var todayList = WorkOrderList = new VerticalStackLayout();
         todayList.SetBinding(BindableLayout.ItemsSourceProperty, "Today");
-        BindableLayout.SetItemTemplate(todayList, new DataTemplate(LoadTodayItemTemplate));
+        BindableLayout.SetItemTemplate(todayList, CreateWorkOrderItemTemplate());
 
         var loadMoreButton = new Button { Text = "Carregar mais", Style = StyleResource("SecondaryButton") };
         loadMoreButton.SetBinding(Button.CommandProperty, "LoadMoreTodayCommand");

@@ -9,7 +9,9 @@ internal static class ApiHost
     public const string Development = "http://10.0.2.2:5288";
 
     /// <summary>
-    /// Every ApiClient takes its base address from this value.
+    /// Every ApiClient takes its base address from this value; VELTETEC_API_URL points it at another
+    /// host (a test server), otherwise it is Production.
     /// </summary>
-    public static string Current => Production;
+    public static string Current =>
+        Environment.GetEnvironmentVariable("VELTETEC_API_URL") is { Length: > 0 } url ? url : Production;
 }

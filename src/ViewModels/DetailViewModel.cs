@@ -86,6 +86,8 @@ public partial class DetailViewModel : ObservableObject
             ? $"{Order.ScheduledDate:dd/MM/yyyy}"
             : $"{Order.ScheduledDate:dd/MM/yyyy} {Order.ScheduledTime:HH\\:mm}");
 
+    public bool HasSchedule => Order?.ScheduledDate is not null;
+
     public bool CanCall => !string.IsNullOrWhiteSpace(Order?.CustomerPhone);
     /// <summary>
     /// This stays enabled with only a phone number, because WhatsAppAsync falls back to

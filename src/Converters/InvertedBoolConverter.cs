@@ -1,0 +1,11 @@
+using System.Globalization;
+
+namespace VelteTec.Mobile.Converters;
+
+public sealed class InvertedBoolConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object? parameter, CultureInfo culture) => value is not true;
+
+    public object ConvertBack(object value, Type targetType, object? parameter, CultureInfo culture) =>
+        throw new NotSupportedException();
+}

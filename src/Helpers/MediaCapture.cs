@@ -1,0 +1,11 @@
+namespace VelteTec.Mobile.Helpers;
+
+/// <summary>
+/// Camera and gallery through MAUI's MediaPicker; null when the user cancels.
+/// </summary>
+public static class MediaCapture
+{
+    public static Task<FileResult?> TakePhotoAsync() => MediaPicker.Default.CapturePhotoAsync();
+
+    public static Task<FileResult?> PickPhotoAsync() => MediaPicker.Default.PickPhotoAsync();
+}
