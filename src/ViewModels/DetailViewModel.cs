@@ -247,7 +247,7 @@ public partial class DetailViewModel : ObservableObject
         // A null result means no photo was taken.
         if (photo is null) return;
         // The stream stays open until the method returns, which covers the upload inside RunAsync.
-        await using Stream stream = await photo.OpenReadAsync();
+        await using Stream stream = File.OpenRead(photo.FullPath);
         await RunAsync(async () =>
         {
             Order = await _workOrders.AddPhotoAsync(
@@ -269,7 +269,7 @@ public partial class DetailViewModel : ObservableObject
         try { photo = await MediaCapture.PickPhotoAsync(); }
         catch (Exception) { SkipNextAppearReload = false; Error = "Não foi possível abrir a galeria. Tente de novo."; return; }
         if (photo is null) return;
-        await using Stream stream = await photo.OpenReadAsync();
+        await using Stream stream = File.OpenRead(photo.FullPath);
         await RunAsync(async () =>
         {
             Order = await _workOrders.AddSignatureAsync(
