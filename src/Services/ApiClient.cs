@@ -95,7 +95,10 @@ public sealed class ApiClient
 
         response.Dispose();
         if (!await TryRefreshAsync(cancellationToken))
-            return new HttpResponseMessage(HttpStatusCode.Unauthorized);
+            return new HttpResponseMessage(HttpStatusCode.Unauthorized)
+            {
+                Content = JsonContent.Create(new ApiError("Sessão expirada. Entre novamente."), options: Json)
+            };
 
         ApplyAccessToken();
         return await _http.SendAsync(factory(), cancellationToken);

@@ -27,7 +27,7 @@ public sealed partial class DeviceHost : IDisposable
     public IServiceProvider Services => mauiApp.Services;
     public Page? CurrentPage => window.Page is Shell s ? s.CurrentPage : window.Page;
 
-    DeviceHost(string dir) => phone = new Phone(dir, Print);
+    DeviceHost(string dir) => phone = new Phone(dir, Print, () => { shown?.SendDisappearing(); shown?.SendAppearing(); });
 
     void Print(string line) { lock (log) log.AppendLine(line); }
 
@@ -85,8 +85,9 @@ public sealed partial class DeviceHost : IDisposable
         {
             case "tap":
                 var t = Regex.Match(arg, @"^(.*?)(?:\s+#(\d+))?$");
-                var nth = t.Groups[2].Success ? int.Parse(t.Groups[2].Value) : 1;
-                var hit = screen.Taps.Where(x => x.Keys.Contains(t.Groups[1].Value.Trim())).Skip(nth - 1).FirstOrDefault();
+                // "OS #1003" is a text of its own; "#N" picks the Nth match only when the whole text matches nothing.
+                var (text, nth) = !t.Groups[2].Success || screen.Taps.Any(x => x.Keys.Contains(arg)) ? (arg, 1) : (t.Groups[1].Value.Trim(), int.Parse(t.Groups[2].Value));
+                var hit = screen.Taps.Where(x => x.Keys.Contains(text)).Skip(nth - 1).FirstOrDefault();
                 if (hit is null) Print("[device] nothing to tap: " + arg); else hit.Act();
                 break;
             case "type":

@@ -9,7 +9,7 @@ using Microsoft.Maui.Storage;
 
 namespace VelteTec.Stubs.Device;
 
-sealed class Phone(string dir, Action<string> print) : IPreferences, IConnectivity, ILauncher, IClipboard, IMediaPicker, IFileSystem
+sealed class Phone(string dir, Action<string> print, Action appReturned) : IPreferences, IConnectivity, ILauncher, IClipboard, IMediaPicker, IFileSystem
 {
     readonly string prefsFile = Path.Combine(dir, "preferences.json");
     Dictionary<string, string>? prefs;
@@ -79,11 +79,12 @@ sealed class Phone(string dir, Action<string> print) : IPreferences, IConnectivi
     }
     public Task<string?> GetTextAsync() => Task.FromResult(clip);
 
-    // Camera and gallery hand back the file of the last `file PATH`, once.
+    // Camera and gallery hand back the file of the last `file PATH`, once; the app was left and comes back.
     public bool IsCaptureSupported => true;
     Task<FileResult?> Take()
     {
         var f = NextFile; NextFile = null;
+        appReturned();
         var type = Path.GetExtension(f)?.ToLowerInvariant() is ".png" ? "image/png" : "image/jpeg";
         return Task.FromResult(f is null ? null : new FileResult(f, type));
     }
