@@ -7,5 +7,6 @@ public static class MediaCapture
 {
     public static Task<FileResult?> TakePhotoAsync() => MediaPicker.Default.CapturePhotoAsync();
 
-    public static Task<FileResult?> PickPhotoAsync() => MediaPicker.Default.PickPhotoAsync();
+    public static async Task<FileResult?> PickPhotoAsync() =>
+        (await MediaPicker.Default.PickPhotosAsync(new MediaPickerOptions { SelectionLimit = 1 })).FirstOrDefault();
 }
