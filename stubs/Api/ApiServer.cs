@@ -7,13 +7,13 @@ namespace VelteTec.Stubs.Api;
 
 public static class ApiServer
 {
-    // Settings: urls (default http://127.0.0.1:5288), AccessTokenSeconds (3600), Seed (path). After StartAsync, app.Urls has the bound address.
+    // Settings: urls (default http://127.0.0.1:5288), AccessTokenSeconds (3600), Seed (path), State (path of the JSON file that keeps the state across restarts; none: memory only). After StartAsync, app.Urls has the bound address.
     public static WebApplication Build(string[] args)
     {
         var b = WebApplication.CreateBuilder(args);
         if (string.IsNullOrEmpty(b.Configuration["urls"])) b.WebHost.UseUrls("http://127.0.0.1:5288");
         b.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
-        var s = new Store(b.Configuration["Seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json"), b.Configuration.GetValue("AccessTokenSeconds", 3600));
+        var s = new Store(b.Configuration["Seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json"), b.Configuration.GetValue("AccessTokenSeconds", 3600), b.Configuration["State"]);
         var app = b.Build();
 
         app.Use(async (c, next) =>

@@ -1,4 +1,4 @@
-// Stand-in for the backend API: in-memory state, seed, tokens and the change rules.
+// Stand-in for the backend API: state in memory (and in a JSON file when a path is given), seed, tokens and the change rules.
 using System.Text.Json;
 using VelteTec.Mobile.Models;
 using Op = VelteTec.Mobile.Models.SyncOperationTypes;
@@ -12,6 +12,9 @@ sealed record SeedData(List<User> Users, List<SeedCustomer> Customers, List<Seed
 sealed record SeedCustomer(string Name, string? Phone, string? Whatsapp, string Address);
 sealed record SeedOrder(int No, int Cust, string Desc, string Prio, string Status, int? Day, TimeOnly? Time, string? Tech, string? Notes, string? Obs);
 sealed record SignerPayload(string? SignerName);
+sealed record Token(User User, DateTime Expires);
+sealed record Saved(Dictionary<Guid, WorkOrderDetail> Orders, Dictionary<Guid, long> Changed, Dictionary<string, Token> Access,
+    Dictionary<string, User> Refresh, Dictionary<Guid, Upload> Files, HashSet<string> SeenOps, long Counter);
 
 public sealed class Store
 {
@@ -21,18 +24,26 @@ public sealed class Store
     readonly List<User> users;
     readonly Dictionary<Guid, WorkOrderDetail> orders = [];
     readonly Dictionary<Guid, long> changed = [];
-    readonly Dictionary<string, (User User, DateTime Expires)> access = [];
+    readonly Dictionary<string, Token> access = [];
     readonly Dictionary<string, User> refresh = [];
     readonly Dictionary<Guid, Upload> files = [];
     readonly HashSet<string> seenOps = [];
     readonly int accessSeconds;
+    readonly string? statePath;
     long counter;
 
-    public Store(string seedPath, int accessTokenSeconds)
+    /// <summary>With a statePath, the state is loaded from that file when it exists (else seeded) and written to it after each change.</summary>
+    public Store(string seedPath, int accessTokenSeconds, string? statePath = null)
     {
-        accessSeconds = accessTokenSeconds;
+        (accessSeconds, this.statePath) = (accessTokenSeconds, statePath);
         var seed = JsonSerializer.Deserialize<SeedData>(File.ReadAllText(seedPath), Json)!;
         users = seed.Users;
+        if (File.Exists(statePath))
+        {
+            var st = JsonSerializer.Deserialize<Saved>(File.ReadAllText(statePath), Json)!;
+            (orders, changed, access, refresh, files, seenOps, counter) = (st.Orders, st.Changed, st.Access, st.Refresh, st.Files, st.SeenOps, st.Counter);
+            return;
+        }
         var manager = users.First(u => u.Roles.Contains("Manager")).Name;
         var today = DateOnly.FromDateTime(DateTime.Now);
         foreach (var w in seed.WorkOrders)
@@ -54,6 +65,12 @@ public sealed class Store
 
     T Locked<T>(Func<T> f) { lock (gate) return f(); }
 
+    void Save()
+    {
+        if (statePath is not null)
+            File.WriteAllText(statePath, JsonSerializer.Serialize(new Saved(orders, changed, access, refresh, files, seenOps, counter), Json));
+    }
+
     public AuthResponse? Login(string? email, string? password) => Locked(() =>
         users.FirstOrDefault(u => u.Email.Equals(email?.Trim(), StringComparison.OrdinalIgnoreCase) && u.Password == password) is { } u ? Issue(u) : null);
 
@@ -64,8 +81,9 @@ public sealed class Store
     AuthResponse Issue(User u)
     {
         var (a, r) = (Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"));
-        access[a] = (u, DateTime.UtcNow.AddSeconds(accessSeconds));
+        access[a] = new(u, DateTime.UtcNow.AddSeconds(accessSeconds));
         refresh[r] = u;
+        Save();
         return new(a, r, new(u.Id, u.Name, u.Email, u.Roles));
     }
 
@@ -107,6 +125,7 @@ public sealed class Store
         o = change(o, now) with { Version = o.Version + 1, Events = [.. o.Events, new(eventType, now, u.Name, metadata)] };
         (orders[id], changed[id]) = (o, ++counter);
         if (key is not null) seenOps.Add(key);
+        Save();
         return new Outcome(200, o);
     });
 
