@@ -37,7 +37,7 @@ public sealed class ApiClient
         using var response = await SendAsync(() => new HttpRequestMessage(HttpMethod.Get, path), cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
-            var error = await response.Content.ReadFromJsonAsync<ApiError>(Json, cancellationToken);
+            var error = await ReadErrorAsync(response, cancellationToken);
             throw new ApiException(response.StatusCode, error?.Message ?? "Falha na comunicação.", error?.Code);
         }
 
@@ -155,12 +155,21 @@ public sealed class ApiClient
     {
         if (!response.IsSuccessStatusCode)
         {
-            var error = await response.Content.ReadFromJsonAsync<ApiError>(Json, cancellationToken);
+            var error = await ReadErrorAsync(response, cancellationToken);
             throw new ApiException(response.StatusCode, error?.Message ?? "Falha na comunicação.", error?.Code);
         }
 
         // A JSON null body is passed through as null despite the non-nullable T.
         return (await response.Content.ReadFromJsonAsync<T>(Json, cancellationToken))!;
+    }
+
+    /// <summary>
+    /// An empty or non-JSON error body reads as no ApiError, so the caller still gets the status.
+    /// </summary>
+    internal static async Task<ApiError?> ReadErrorAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    {
+        try { return await response.Content.ReadFromJsonAsync<ApiError>(Json, cancellationToken); }
+        catch (JsonException) { return null; }
     }
 
     private static string ResolveBaseUrl() => ApiHost.Current;

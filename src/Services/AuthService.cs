@@ -43,7 +43,7 @@ public sealed class AuthService
         using var response = await _api.SendRawAsync(request, cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
-            var error = await response.Content.ReadFromJsonAsync<ApiError>(ApiClient.Json, cancellationToken);
+            var error = await ApiClient.ReadErrorAsync(response, cancellationToken);
             // Only a 403 keeps the server's message. Every other failure shows the same
             // credentials text.
             if (response.StatusCode == HttpStatusCode.Forbidden)
@@ -67,10 +67,10 @@ public sealed class AuthService
         await _database.OpenAsync(auth.User.Id, cancellationToken);
     }
 
-    public void Logout()
+    public Task Logout()
     {
         // The stored session is removed first, then the local store is closed.
         _session.Clear();
-        _database.CloseAsync();
+        return _database.CloseAsync();
     }
 }

@@ -1,8 +1,8 @@
 namespace VelteTec.Mobile.Services;
 
 /// <summary>
-/// Persists the session in MAUI Preferences. Each property reads and writes straight through, so
-/// there is no cached copy to go stale.
+/// Persists the session: the tokens in MAUI SecureStorage, the user in Preferences. Each property
+/// reads and writes straight through, so there is no cached copy to go stale.
 /// </summary>
 public sealed class SessionStore
 {
@@ -12,14 +12,14 @@ public sealed class SessionStore
 
     public string? AccessToken
     {
-        get => Preferences.Default.Get<string?>(AccessKey, null);
-        set => SetOrRemove(AccessKey, value);
+        get => SecureStorage.Default.GetAsync(AccessKey).GetAwaiter().GetResult();
+        set => SetOrRemoveSecret(AccessKey, value);
     }
 
     public string? RefreshToken
     {
-        get => Preferences.Default.Get<string?>(RefreshKey, null);
-        set => SetOrRemove(RefreshKey, value);
+        get => SecureStorage.Default.GetAsync(RefreshKey).GetAwaiter().GetResult();
+        set => SetOrRemoveSecret(RefreshKey, value);
     }
 
     public string? UserJson
@@ -36,8 +36,8 @@ public sealed class SessionStore
 
     public void Clear()
     {
-        Preferences.Default.Remove(AccessKey);
-        Preferences.Default.Remove(RefreshKey);
+        SecureStorage.Default.Remove(AccessKey);
+        SecureStorage.Default.Remove(RefreshKey);
         Preferences.Default.Remove(UserJsonKey);
     }
 
@@ -49,5 +49,13 @@ public sealed class SessionStore
             Preferences.Default.Remove(key);
         else
             Preferences.Default.Set(key, value);
+    }
+
+    private static void SetOrRemoveSecret(string key, string? value)
+    {
+        if (string.IsNullOrWhiteSpace(value))
+            SecureStorage.Default.Remove(key);
+        else
+            SecureStorage.Default.SetAsync(key, value).GetAwaiter().GetResult();
     }
 }

@@ -211,7 +211,7 @@ public partial class DetailViewModel : ObservableObject
     [RelayCommand]
     private Task WhatsAppAsync() => Order is null
         ? Task.CompletedTask
-        : WorkOrderService.WhatsAppAsync(Order.CustomerWhatsapp ?? Order.CustomerPhone);
+        : WorkOrderService.WhatsAppAsync(string.IsNullOrWhiteSpace(Order.CustomerWhatsapp) ? Order.CustomerPhone : Order.CustomerWhatsapp);
 
     [RelayCommand]
     private Task OpenExpenseAsync() => Order is null

@@ -89,8 +89,9 @@ public partial class ExpenseViewModel : ObservableObject
         finally { Busy = false; }
     }
 
-    // Campo nativo de decimal em pt-BR aceita "15,50", "1.234,56" ou "15".
+    // Campo nativo de decimal em pt-BR aceita "15,50", "1.234,56" ou "15"; sem vírgula, o ponto é
+    // o separador decimal ("15.50").
     private static bool TryParseAmount(string? text, out decimal value) =>
-        decimal.TryParse(text, NumberStyles.Number, new CultureInfo("pt-BR"), out value)
+        (text?.Contains(',') == true && decimal.TryParse(text, NumberStyles.Number, new CultureInfo("pt-BR"), out value))
         || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
 }

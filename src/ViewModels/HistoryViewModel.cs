@@ -61,17 +61,16 @@ public partial class HistoryViewModel : ObservableObject
         Error = null;
         try
         {
-            // The page advances before the fetch and is rolled back on failure, so a retry asks
+            // The page advances only once the fetch succeeds, so a retry after any failure asks
             // for the same page.
+            var page = await _workOrders.ListHistoryAsync(_page + 1, PageSize);
             _page++;
-            var page = await _workOrders.ListHistoryAsync(_page, PageSize);
             Items = Items.Concat(page.Items).ToArray();
             _total = page.TotalCount;
             HasMore = Items.Count < _total;
         }
         catch (ApiException ex)
         {
-            _page--;
             Error = ex.Message;
         }
         finally { LoadingMore = false; }

@@ -105,7 +105,8 @@ public partial class HomeViewModel : ObservableObject
     private Task NavigateItemAsync(WorkOrderListItem? item) => WorkOrderService.NavigateAsync(item?.LocationSummary);
 
     [RelayCommand]
-    private Task WhatsAppItemAsync(WorkOrderListItem? item) => WorkOrderService.WhatsAppAsync(item?.CustomerWhatsapp ?? item?.CustomerPhone);
+    private Task WhatsAppItemAsync(WorkOrderListItem? item) => WorkOrderService.WhatsAppAsync(
+        string.IsNullOrWhiteSpace(item?.CustomerWhatsapp) ? item?.CustomerPhone : item.CustomerWhatsapp);
 
     [RelayCommand]
     private Task CallItemAsync(WorkOrderListItem? item) => WorkOrderService.CallAsync(item?.CustomerPhone);
@@ -131,7 +132,7 @@ public partial class HomeViewModel : ObservableObject
     [RelayCommand]
     private async Task ExitAsync()
     {
-        _auth.Logout();
+        await _auth.Logout();
         await Shell.Current.GoToAsync("//login");
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the phone: Essentials services (preferences, network, launcher, clipboard, camera, files).
+// Stand-in for the phone: Essentials services (preferences, secure storage, network, launcher, clipboard, camera, files).
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel;
@@ -9,7 +9,7 @@ using Microsoft.Maui.Storage;
 
 namespace VelteTec.Stubs.Device;
 
-sealed class Phone(string dir, Action<string> print, Action appReturned) : IPreferences, IConnectivity, ILauncher, IClipboard, IMediaPicker, IFileSystem
+sealed class Phone(string dir, Action<string> print, Action appReturned) : IPreferences, ISecureStorage, IConnectivity, ILauncher, IClipboard, IMediaPicker, IFileSystem
 {
     readonly string prefsFile = Path.Combine(dir, "preferences.json");
     Dictionary<string, string>? prefs;
@@ -21,6 +21,7 @@ sealed class Phone(string dir, Action<string> print, Action appReturned) : IPref
     public void Install(SynchronizationContext ui, Func<bool> isUi)
     {
         Set(typeof(Preferences), "SetDefault", this);
+        Set(typeof(SecureStorage), "SetDefault", this);
         Set(typeof(Connectivity), "SetCurrent", this);
         Set(typeof(Launcher), "SetDefault", this);
         Set(typeof(Clipboard), "SetDefault", this);
@@ -51,6 +52,12 @@ sealed class Phone(string dir, Action<string> print, Action appReturned) : IPref
     }
     public T Get<T>(string key, T defaultValue, string? sharedName = null) =>
         Prefs.TryGetValue(K(key, sharedName), out var s) ? JsonSerializer.Deserialize<T>(s)! : defaultValue;
+
+    // SecureStorage: the phone's keystore stands in as preferences under their own prefix, not encrypted.
+    Task<string?> ISecureStorage.GetAsync(string key) => Task.FromResult(Get<string?>(key, null, "secure"));
+    Task ISecureStorage.SetAsync(string key, string value) { Set(key, value, "secure"); return Task.CompletedTask; }
+    bool ISecureStorage.Remove(string key) { var had = ContainsKey(key, "secure"); Remove(key, "secure"); return had; }
+    void ISecureStorage.RemoveAll() => Clear("secure");
 
     // Connectivity: switched by the offline/online commands.
     public NetworkAccess NetworkAccess => access;

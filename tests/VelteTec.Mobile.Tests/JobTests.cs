@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
 using VelteTec.Mobile.Messages;
 using VelteTec.Mobile.Models;
 using VelteTec.Mobile.Services;
@@ -16,6 +17,7 @@ public class JobTests : AppTest
     {
         Assert.Contains("== Entrar ==", Run("show"));
         SignIn();
+        Assert.False(Preferences.Default.ContainsKey("veltetec.access") || Preferences.Default.ContainsKey("veltetec.refresh"));
 
         Host = DeviceHost.Start(Dir);
         var screen = Run("show");

@@ -1,9 +1,12 @@
 using System.Globalization;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Maui.Controls;
 using VelteTec.Mobile.Data;
 using VelteTec.Mobile.Models;
 using VelteTec.Mobile.Services;
 using VelteTec.Mobile.ViewModels;
+using VelteTec.Stubs.Device;
 using Xunit;
 
 namespace VelteTec.Mobile.Tests;
@@ -60,6 +63,7 @@ public class RuleTests : AppTest
     [Theory]
     [InlineData("abc", null)]
     [InlineData("1.234,56", "1234.56")]
+    [InlineData("15.50", "15.50")]
     public void Expense_amount_is_read_as_pt_BR(string typed, string? sent)
     {
         SignIn();
@@ -80,6 +84,21 @@ public class RuleTests : AppTest
         Assert.Equal(10, Cards(screen).Count);
         var cards = Cards(Run("online", "tap Carregar mais"));
         Assert.Equal(12, cards.Distinct().Count());
+    }
+
+    [Fact]
+    public void Error_without_a_json_body_still_shows_its_message()
+    {
+        SignIn();
+        using var gateway = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        gateway.Run(c => { c.Response.StatusCode = 502; return c.Response.WriteAsync("<html>Bad Gateway</html>"); });
+        gateway.StartAsync().GetAwaiter().GetResult();
+        Environment.SetEnvironmentVariable("VELTETEC_API_URL", gateway.Urls.First());
+        Host = DeviceHost.Start(Dir);
+
+        Assert.Contains("Falha na comunicação.", Run("tap Histórico"));
+        Run("back", "tap Sair");
+        Assert.Contains("E-mail ou senha inválidos.", SignIn());
     }
 
     static readonly WorkOrderDetail Detail = new(Guid.Empty, 1, Guid.Empty, "c", null, null, Guid.Empty, null, null, null, null,
