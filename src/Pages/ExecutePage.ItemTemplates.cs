@@ -1,7 +1,6 @@
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using VelteTec.Mobile.Models;
-using VelteTec.Mobile.Services;
 
 namespace VelteTec.Mobile.Pages;
 
@@ -22,22 +21,22 @@ public partial class ExecutePage : ContentPage
         var created = new Label { Style = (Style)FindResource("MonoMutedLabel") };
         // Shows day/month/year and 24-hour time, in that order.
         created.SetBinding(Label.TextProperty,
-            new Microsoft.Maui.Controls.Binding(nameof(ObservationItem.CreatedAt),
+            new Binding(nameof(ObservationItem.CreatedAt),
                 stringFormat: "{0:dd/MM/yyyy HH:mm}"));
         stack.Children.Add(created);
 
         var text = new Label { Style = (Style)FindResource("BodyLabel") };
         text.SetBinding(Label.TextProperty,
-            new Microsoft.Maui.Controls.Binding(nameof(ObservationItem.Text)));
+            new Binding(nameof(ObservationItem.Text)));
         stack.Children.Add(text);
 
         var author = new Label { Style = (Style)FindResource("MutedLabel"), FontSize = 14 };
         author.SetBinding(Label.TextProperty,
-            new Microsoft.Maui.Controls.Binding(nameof(ObservationItem.UserName)));
+            new Binding(nameof(ObservationItem.UserName)));
         // Hides the author label when UserName is empty, so unknown authors leave no blank
         // line.
         author.SetBinding(IsVisibleProperty,
-            new Microsoft.Maui.Controls.Binding(nameof(ObservationItem.UserName),
+            new Binding(nameof(ObservationItem.UserName),
                 converter: (IValueConverter)FindResource("StringNotEmpty")));
         stack.Children.Add(author);
 
@@ -51,7 +50,7 @@ public partial class ExecutePage : ContentPage
     {
         var image = new Image { Aspect = Aspect.AspectFill, WidthRequest = 112, HeightRequest = 112 };
         image.SetBinding(Image.SourceProperty,
-            new Microsoft.Maui.Controls.Binding(nameof(PhotoItem.Url), converter: (IValueConverter)FindResource("RelativeUrl")));
+            new Binding(nameof(PhotoItem.Url), converter: (IValueConverter)FindResource("RelativeUrl")));
         return image;
     }
 

@@ -8,7 +8,7 @@ public partial class HomePage : ContentPage
     }
 
     /// <summary>
-    /// The Today list; the theme sync in HomePage.3 adjusts its colours.
+    /// The Today list; the theme sync in HomePage.cs adjusts its colours.
     /// </summary>
     private VerticalStackLayout? WorkOrderList;
 

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
 using VelteTec.Mobile.Messages;
 using VelteTec.Mobile.Models;
-using VelteTec.Mobile.Services;
 using VelteTec.Mobile.ViewModels;
 
 namespace VelteTec.Mobile.Pages;
@@ -29,20 +28,20 @@ public partial class HomePage : ContentPage
     /// </summary>
     private void SyncWorkOrderListThemeColors()
     {
-        var cv = WorkOrderList;
-        if (Application.Current is null || cv is null)
+        var list = WorkOrderList;
+        if (Application.Current is null || list is null)
             return;
 
-        cv.MinimumHeightRequest = 0;
-        if (cv.Resources.TryGetValue("WoDarkPrimary", out var p1) && p1 is Color pr)
-            cv.Resources["AppOnBackground"] = pr;
-        if (cv.Resources.TryGetValue("WoDarkSecondary", out var s1) && s1 is Color sr)
-            cv.Resources["AppOnBackgroundSecondary"] = sr;
-        if (cv.Resources.TryGetValue("WoDarkDate", out var d1) && d1 is Color dr)
-            cv.Resources["AppSecondaryText"] = dr;
+        list.MinimumHeightRequest = 0;
+        if (list.Resources.TryGetValue("WoDarkPrimary", out var primary) && primary is Color primaryColor)
+            list.Resources["AppOnBackground"] = primaryColor;
+        if (list.Resources.TryGetValue("WoDarkSecondary", out var secondary) && secondary is Color secondaryColor)
+            list.Resources["AppOnBackgroundSecondary"] = secondaryColor;
+        if (list.Resources.TryGetValue("WoDarkDate", out var date) && date is Color dateColor)
+            list.Resources["AppSecondaryText"] = dateColor;
 
 #if ANDROID
-        cv.Shadow = null;
+        list.Shadow = null;
 #endif
     }
 

@@ -16,7 +16,7 @@ public partial class DetailViewModel : ObservableObject
     [ObservableProperty] private string id;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanEnRoute), nameof(CanStart), nameof(CanRecord), nameof(CanComplete), nameof(CanExpense), nameof(IsCancelled), nameof(CanCall), nameof(CanWhatsApp), "HasSchedule", nameof(HasMinimumEvidence), nameof(Title), nameof(NumberText), nameof(WhenText))]
+    [NotifyPropertyChangedFor(nameof(CanEnRoute), nameof(CanStart), nameof(CanRecord), nameof(CanComplete), nameof(CanExpense), nameof(IsCancelled), nameof(CanCall), nameof(CanWhatsApp), nameof(HasSchedule), nameof(HasMinimumEvidence), nameof(Title), nameof(NumberText), nameof(WhenText))]
     private WorkOrderDetail? order;
 
     [ObservableProperty] private bool busy;
@@ -110,7 +110,7 @@ public partial class DetailViewModel : ObservableObject
         OnPropertyChanged(nameof(IsCancelled));
         OnPropertyChanged(nameof(CanCall));
         OnPropertyChanged(nameof(CanWhatsApp));
-        OnPropertyChanged("HasSchedule");
+        OnPropertyChanged(nameof(HasSchedule));
         OnPropertyChanged(nameof(HasMinimumEvidence));
         OnPropertyChanged(nameof(Title));
         OnPropertyChanged(nameof(NumberText));
